@@ -18,6 +18,7 @@ namespace SslCertServiceIISCom
     /// state: Initialize comes first, and BindCertToSite works from what the last GetSitesInfo
     /// cached.
     /// </summary>
+    [ClassInterface(ClassInterfaceType.None)]
     public class SslCertServiceIIS : ISslCertServiceIIS
     {
         #region constructor
