@@ -692,7 +692,7 @@ namespace SslCertServiceIISCom
                 NSRunLog.RunLog.Info("cert expire time: year: {0}, month: {1}, day: {2}", CertExpireTime.Year, CertExpireTime.Month, CertExpireTime.Day);
 
                 X509Store storeComputerMy = new X509Store(StoreName.My, StoreLocation.LocalMachine);
-                storeComputerMy.Open(OpenFlags.MaxAllowed);
+                storeComputerMy.Open(OpenFlags.ReadWrite);
                 // Removing before adding replaces any copy of the same certificate already in the
                 // store.
                 storeComputerMy.Remove(cert);
@@ -715,14 +715,14 @@ namespace SslCertServiceIISCom
                     if (x5092.Issuer == x5092.Subject)
                     {
                         storeComputerMy = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
-                        storeComputerMy.Open(OpenFlags.MaxAllowed);
+                        storeComputerMy.Open(OpenFlags.ReadWrite);
                         storeComputerMy.Add(x5092);
                         storeComputerMy.Close();
                     }
                     else
                     {
                         storeComputerMy = new X509Store(StoreName.CertificateAuthority, StoreLocation.LocalMachine);
-                        storeComputerMy.Open(OpenFlags.MaxAllowed);
+                        storeComputerMy.Open(OpenFlags.ReadWrite);
                         storeComputerMy.Add(x5092);
                         storeComputerMy.Close();
                     }
