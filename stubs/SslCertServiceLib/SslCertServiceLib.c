@@ -38,8 +38,7 @@ typedef struct Object
     char *certFileName;
     unsigned int certType;
     unsigned int step;
-    /* The message and the PFX stay here until the next call, for the caller to copy out. */
-    const char *msg;
+    /* The PFX stays here until the next call, for the caller to copy out; messages are constants. */
     unsigned char *pfx;
     int pfxLen;
     struct Object *next;
@@ -75,9 +74,8 @@ static void ClearSiteAddrs(Object *obj)
     obj->siteAddrCount = 0;
 }
 
-static void SetMessage(Object *obj, const char *text, char **msg, int *msgLen)
+static void SetMessage(const char *text, char **msg, int *msgLen)
 {
-    obj->msg = text;
     *msg = (char *)text;
     *msgLen = (int)strlen(text);
 }
@@ -121,21 +119,15 @@ void Initialize(unsigned int id, const char *serverAddr, unsigned int httpPort, 
                 char **msg, int *msgLen)
 {
     Object *obj = FindObject(id);
-    if (obj == NULL)
+    if (obj == NULL || serverAddr == NULL || serverAddr[0] == '\0')
     {
-        *msg = (char *)MSG_INVALID_PARAM;
-        *msgLen = (int)strlen(MSG_INVALID_PARAM);
-        return;
-    }
-    if (serverAddr == NULL || serverAddr[0] == '\0')
-    {
-        SetMessage(obj, MSG_INVALID_PARAM, msg, msgLen);
+        SetMessage(MSG_INVALID_PARAM, msg, msgLen);
         return;
     }
     SetText(&obj->serverAddr, serverAddr);
     obj->httpPort = httpPort;
     obj->httpsPort = httpsPort;
-    SetMessage(obj, MSG_SUCCEED, msg, msgLen);
+    SetMessage(MSG_SUCCEED, msg, msgLen);
 }
 
 /* Keeps the siteAddr of each entry of {"sitesInfo":[{"siteAddr":...}, ...]}. */
@@ -304,8 +296,7 @@ void GetCertificate(unsigned int id, unsigned char **pfx, int *pfxLen, char **ms
     Object *obj = FindObject(id);
     if (obj == NULL)
     {
-        *msg = (char *)MSG_INVALID_PARAM;
-        *msgLen = (int)strlen(MSG_INVALID_PARAM);
+        SetMessage(MSG_INVALID_PARAM, msg, msgLen);
         return;
     }
     obj->step = STEP_APPLY_CERT_ING;
@@ -323,18 +314,18 @@ void GetCertificate(unsigned int id, unsigned char **pfx, int *pfxLen, char **ms
     }
     if (firstAddr == NULL)
     {
-        SetMessage(obj, MSG_NO_VALID_DOMAIN, msg, msgLen);
+        SetMessage(MSG_NO_VALID_DOMAIN, msg, msgLen);
         return;
     }
     if (!IssuePfx(obj, firstAddr))
     {
-        SetMessage(obj, MSG_FAILED, msg, msgLen);
+        SetMessage(MSG_FAILED, msg, msgLen);
         return;
     }
     obj->step = STEP_APPLY_CERT_COMPLETED;
     *pfx = obj->pfx;
     *pfxLen = obj->pfxLen;
-    SetMessage(obj, MSG_SUCCEED, msg, msgLen);
+    SetMessage(MSG_SUCCEED, msg, msgLen);
 }
 
 void GetTaskStep(unsigned int id, unsigned int *taskStep)
