@@ -63,9 +63,6 @@ namespace NSRunLog
                     GetLogFilePath();
                 }
                 
-                // The file is opened and closed on each call, so nothing stays locked between
-                // writes, at the cost of one open per line.
-                StreamWriter writer = File.AppendText(LogFilePath);
                 string str = String.Empty;
                 // Braces in a message that are not placeholders make String.Format throw, and that
                 // line is then lost.
@@ -74,6 +71,10 @@ namespace NSRunLog
                 // "[2020-01-02 03:04:05] [Info] started.".
                 string logStr = String.Format("[{0:yyyy-MM-dd HH:mm:ss}] {1}.", System.DateTime.Now, str);
 
+                // The file is opened and closed on each call, so nothing stays locked between
+                // writes, at the cost of one open per line. It is opened only once the line is
+                // formatted, so a format error leaves no handle open.
+                StreamWriter writer = File.AppendText(LogFilePath);
                 writer.WriteLine(logStr);
                 writer.Close();
             }
@@ -98,11 +99,11 @@ namespace NSRunLog
                     GetLogFilePath();
                 }
                 
-                StreamWriter writer = File.AppendText(LogFilePath);
                 string str = String.Empty;
                 str = String.Format(format, args);
                 string logStr = String.Format("[{0:yyyy-MM-dd HH:mm:ss}] {1}.", System.DateTime.Now, str);
 
+                StreamWriter writer = File.AppendText(LogFilePath);
                 writer.WriteLine(logStr);
                 writer.Close();
             }
