@@ -78,6 +78,19 @@ namespace SslCertServiceIISCom.Tests
         }
 
         [Fact]
+        public void RestoreWeb_FailsWhenTheCommitFails_EvenForAnEntryWithoutHash()
+        {
+            WriteDefaultConfig();
+            File.WriteAllText(BackupXml, "<config><operate type=\"addSite\" site=\"Default\" protocol=\"https\" siteAddr=\"\" ipAddr=\"0.0.0.0\" port=\"443\" certHash=\"\" /></config>");
+            SslCertServiceIIS service = ListedService();
+            // The listing has read applicationHost.config; a folder in its place makes the commit fail.
+            File.Delete("applicationHost.config");
+            Directory.CreateDirectory("applicationHost.config");
+
+            Assert.Throws<COMException>(() => service.RestoreWeb());
+        }
+
+        [Fact]
         public void GetSitesInfo_RefusesANamedHttpsHostWithoutCertificate()
         {
             WriteConfig(Site("A", true, Binding("https", "*:443:a.test")));

@@ -331,7 +331,6 @@ namespace SslCertServiceIISCom
                 XmlNode rootBak = bakDoc.SelectSingleNode("/config");
 
                 XmlNodeList nodeList = rootBak.ChildNodes;
-                bool flag = false;
                 foreach (XmlNode node in nodeList)
                 {
                     string type = ((XmlElement)node).GetAttribute("type");
@@ -352,10 +351,6 @@ namespace SslCertServiceIISCom
                         string[] tmp = certHash.Split(',');
                         certHashArray = Array.ConvertAll<string, byte>(tmp, s => byte.Parse(s));                        
                     }
-                    else
-                    {
-                        flag = true;
-                    }
                     
                     // Each backup entry is applied to the first started site with the same name.
                     // An entry whose site is no longer started or no longer exists is skipped.
@@ -372,21 +367,9 @@ namespace SslCertServiceIISCom
                 }
 
                 // The removals and re-additions are committed together in a single CommitChanges
-                // call.
-                try
-                {
-                    this.IISMgr.CommitChanges();
-                }
-                catch (Exception ex)
-                {
-                    // Commit errors are swallowed only when at least one backed-up entry had no
-                    // certificate hash. Such entries are re-added with a null hash and IIS may
-                    // refuse them, while every other commit failure still propagates.
-                    if (false == flag)
-                    {
-                        throw ex;
-                    }
-                }
+                // call. A failed commit saves none of them, so it fails the restore before the
+                // sites are restarted.
+                this.IISMgr.CommitChanges();
 
                 this.ApplyConfig();
 

@@ -273,7 +273,6 @@ namespace SslCertServiceIISCom
                                 {
                                     System.Xml.XmlNodeList opNodeList = root.ChildNodes;
                                     {
-                                        bool isWritable = false;
                                         foreach (System.Xml.XmlNode opNode in opNodeList)
                                         {
                                             string site = ((System.Xml.XmlElement)opNode).GetAttribute("site");
@@ -286,15 +285,11 @@ namespace SslCertServiceIISCom
                                             // comma-separated decimal bytes, which byte.Parse
                                             // reads back. An empty attribute comes from a
                                             // catch-all https binding with no certificate. It is
-                                            // restored with a null hash and sets isWritable.
+                                            // restored with a null hash.
                                             if (certHash != string.Empty)
                                             {
                                                 string[] strArray = certHash.Split(',');
                                                 certHashBytes = Array.ConvertAll(strArray, s => byte.Parse(s));
-                                            }
-                                            else
-                                            {
-                                                isWritable = true;
                                             }
 
                                             // Only a started site whose name matches the recorded
@@ -317,21 +312,10 @@ namespace SslCertServiceIISCom
                                             }
                                         }
 
-                                        try
-                                        {
-                                            IISMgr.CommitChanges();
-                                        }
-
-                                        catch (Exception ex)
-                                        {
-                                            // When any restored entry had no certificate hash, a
-                                            // failed commit is ignored and the sites are still
-                                            // restarted. Otherwise the failure propagates.
-                                            if (!isWritable)
-                                            {
-                                                throw ex;
-                                            }
-                                        }  
+                                        // A failed commit saves none of the removals and
+                                        // re-additions, so it fails the restore before the sites
+                                        // are restarted.
+                                        IISMgr.CommitChanges();
 
                                         ApplyConfig();
                                         NSRunLog.RunLog.Trace("Restore success");
