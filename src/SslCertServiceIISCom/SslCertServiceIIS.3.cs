@@ -535,7 +535,13 @@ namespace SslCertServiceIISCom
                     // The target site is chosen by GetMatchSite, which falls back to DefaultSite
                     // when no binding matches the address.
                     Site mSite = this.GetMatchSite(curSiteAddr);
-                    IPAddress defaultIp = IPAddress.Parse(this.Hostname2ip(curSiteAddr));
+                    // A name that does not resolve starts from the wildcard address, which a
+                    // binding of the host below may still override.
+                    IPAddress defaultIp;
+                    if (!IPAddress.TryParse(this.Hostname2ip(curSiteAddr), out defaultIp))
+                    {
+                        defaultIp = IPAddress.Parse(SiteIPDefaultValue);
+                    }
                     bool isDefaultIdentity = false;
                     foreach (IPAddress curAddr in DefaultSiteIP)
                     {
@@ -989,7 +995,7 @@ namespace SslCertServiceIISCom
                         foreach (SiteInfo info in DefaultSiteInfo)
                         {
                             if (info.siteIP.Equals(IPAddress.Parse(SiteIPDefaultValue))
-                                || info.siteIP.Equals(IPAddress.Parse(siteAddrIp)))
+                                || siteAddrIp.Equals(info.siteIP.ToString()))
                             {
                                 outSiteInfo = info;
                                 outSiteInfo.siteAddr = siteAddr;

@@ -488,10 +488,14 @@ namespace SslCertServiceIISCom
                 foreach (string siteAddr in SelSitesAddr)
                 {
                     Site curSite = GetMatchSite(siteAddr);
-                    // Hostname2ip returns an empty string when the name does not resolve.
-                    // IPAddress.Parse then throws, and nothing from this call reaches the single
-                    // CommitChanges below.
-                    IPAddress curSiteAddr = IPAddress.Parse(Hostname2ip(siteAddr));
+                    // Hostname2ip returns an empty string when the name does not resolve. Such a
+                    // name starts from the wildcard address, which a binding of the host below
+                    // may still override.
+                    IPAddress curSiteAddr;
+                    if (!IPAddress.TryParse(Hostname2ip(siteAddr), out curSiteAddr))
+                    {
+                        curSiteAddr = IPAddress.Parse(SiteIPDefaultValue);
+                    }
 
                     bool IsEqualDefaultIP = false;
                     foreach (IPAddress Ip in DefaultSiteIP)
@@ -908,7 +912,7 @@ namespace SslCertServiceIISCom
                         {
                             foreach (SiteInfo si in DefaultSiteInfo)
                             {
-                                if (si.siteIP.Equals(IPAddress.Parse(SiteIPDefaultValue)) || si.siteIP.Equals(IPAddress.Parse(addrip)))
+                                if (si.siteIP.Equals(IPAddress.Parse(SiteIPDefaultValue)) || addrip.Equals(si.siteIP.ToString()))
                                 {
                                     curSiteInfo = si;
                                     curSiteInfo.siteAddr = addr;
