@@ -85,6 +85,8 @@ namespace SslCertServiceIISCom
 
             try
             {
+                // A repeat call first releases the manager and native object of the last one.
+                this.UnInitialize();
                 IISMgr = new ServerManager();
 
                 // CreateObject returns the native handle through CppOid, and zero means creation
@@ -122,12 +124,18 @@ namespace SslCertServiceIISCom
         public void UnInitialize()
         {
             RunLog.Trace("{0}.{1}", this.GetType().Name, System.Reflection.MethodInfo.GetCurrentMethod().Name);
-            // The handle is zeroed after it is destroyed, so repeated calls do not destroy it
-            // twice and GetTaskStep falls back to the managed step.
+            // The handle is zeroed after it is destroyed and the manager cleared after it is
+            // disposed, so repeated calls release neither twice and GetTaskStep falls back to the
+            // managed step.
             if (CppOid != 0)
             {
                 SslCertSrvCpp.DestroyObject(CppOid);
                 CppOid = 0;
+            }
+            if (IISMgr != null)
+            {
+                IISMgr.Dispose();
+                IISMgr = null;
             }
             return;
         }

@@ -53,6 +53,8 @@ namespace SslCertServiceIISCom
             SiteHttpsPort = siteHttpsPort;
             try
             {
+                // A repeat call first releases the manager and native object of the last one.
+                UnInitialize();
                 //Initialize IIS Service
                 IISMgr = new ServerManager();
 
@@ -83,8 +85,8 @@ namespace SslCertServiceIISCom
             }
         }
         /// <summary>
-        /// Clearing the handle makes a second call do nothing, and GetTaskStep falls back to the
-        /// managed step.
+        /// Clearing the handle and the manager makes a second call do nothing, and GetTaskStep
+        /// falls back to the managed step.
         /// </summary>
         public void UnInitialize()
         {
@@ -93,6 +95,11 @@ namespace SslCertServiceIISCom
             {
                 SslCertSrvCpp.DestroyObject(CppOid);
                 CppOid = 0;
+            }
+            if (IISMgr != null)
+            {
+                IISMgr.Dispose();
+                IISMgr = null;
             }
         }
 

@@ -18,7 +18,7 @@ namespace Microsoft.Web.Administration
         Unknown = 4,
     }
 
-    public class ServerManager
+    public class ServerManager : IDisposable
     {
         private string configPath;
         private XDocument config;
@@ -52,6 +52,15 @@ namespace Microsoft.Web.Administration
                 site.SaveBindings();
             }
             config.Save(configPath);
+        }
+
+        /// <summary>
+        /// Drops what was read; nothing else is held between calls.
+        /// </summary>
+        public void Dispose()
+        {
+            sites = null;
+            config = null;
         }
     }
 
