@@ -65,15 +65,14 @@ namespace SslCertServiceIISCom
                 {
                     throw new Exception("SslCertSrvCpp.CreateObject failed");
                 }
-                IntPtr ptr = new IntPtr();
-                byte[] bma = new byte[1];
-                int Num = 0;
+                IntPtr msg = new IntPtr();
+                int msgLen = 0;
                 /////////////initialize/////////////////
-                SslCertSrvCpp.Initialize(CppOid, serverAddr, siteHttpPort, siteHttpsPort, ref ptr, ref Num);
+                SslCertSrvCpp.Initialize(CppOid, serverAddr, siteHttpPort, siteHttpsPort, ref msg, ref msgLen);
                 // The native result is decoded with the system ANSI code page. Anything other than
                 // StateCode.Succeed is treated as an error message.
-                bma = IntPtrToByteArray(ptr, Num);
-                string strResult = Encoding.Default.GetString(bma);
+                byte[] msgBytes = IntPtrToByteArray(msg, msgLen);
+                string strResult = Encoding.Default.GetString(msgBytes);
                 if (strResult != StateCode.Succeed)
                 {
                     throw new Exception(strResult);
@@ -962,28 +961,26 @@ namespace SslCertServiceIISCom
             NSRunLog.RunLog.Trace("{0}.{1}", GetType().Name, System.Reflection.MethodBase.GetCurrentMethod().Name);
             try
             {
-                IntPtr ptr = new IntPtr();
-                byte[] bma = new byte[1];
-                int Num = 0;
-                IntPtr stateCode= new IntPtr();
-                byte[] stateCodeArray = new byte[1];
-                int stateCodeNum = 0;
+                IntPtr pfx = new IntPtr();
+                int pfxLen = 0;
+                IntPtr stateCode = new IntPtr();
+                int stateCodeLen = 0;
                 string listSiteInfo = DataConvert.SitesInfoToJson(SelSitesInfo);
                 listSiteInfo = NSPathTool.PathTool.BackSlash2Slash(listSiteInfo);
                 SslCertSrvCpp.PrepareSitesInfo(CppOid, listSiteInfo);
                 SslCertSrvCpp.PrepareWebServiceInfo(CppOid, "iis", SiteIPDefaultValue);
                 SslCertSrvCpp.PrepareCertInfo(CppOid, SslCertPswd, CertFilename, CertType);
-                SslCertSrvCpp.GetCertificate(CppOid, ref ptr, ref Num, ref stateCode, ref stateCodeNum);
+                SslCertSrvCpp.GetCertificate(CppOid, ref pfx, ref pfxLen, ref stateCode, ref stateCodeLen);
                 // Only the state code is checked before the certificate bytes are used. Any text
                 // other than StateCode.Succeed becomes the exception message.
-                stateCodeArray = IntPtrToByteArray(stateCode, stateCodeNum);
+                byte[] stateCodeArray = IntPtrToByteArray(stateCode, stateCodeLen);
                 string strStateCode = Encoding.Default.GetString(stateCodeArray);
                 if (strStateCode != StateCode.Succeed)
                 {
                     throw new Exception(strStateCode);
                 }
 
-                bma = IntPtrToByteArray(ptr, Num);
+                byte[] pfxBytes = IntPtrToByteArray(pfx, pfxLen);
 
                 // FileMode.Create overwrites a PFX left from an earlier run under the same
                 // CertFilename.
@@ -991,7 +988,7 @@ namespace SslCertServiceIISCom
 
                 //将流写入到文件中
                 System.IO.FileStream stm = new System.IO.FileStream(PfxPath, System.IO.FileMode.Create);
-                stm.Write(bma, 0, Num);
+                stm.Write(pfxBytes, 0, pfxLen);
                 stm.Close();
 
                 string strCertLocalPathFileName1 = AppDomain.CurrentDomain.SetupInformation.ApplicationBase + CertFilename + ".crt";
