@@ -6,10 +6,8 @@ namespace NSPathTool
     {
         public static string BackSlash2Slash (string src)
         {
-            string dest = src;
             // Only backslashes change; a relative or drive-letter path keeps its other characters.
-            dest = dest.Replace('\\', '/');
-            return dest;
+            return src.Replace('\\', '/');
         }
 
         public static string GetCurProcessDir()

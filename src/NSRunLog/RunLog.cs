@@ -63,10 +63,9 @@ namespace NSRunLog
                     GetLogFilePath();
                 }
                 
-                string str = String.Empty;
                 // Braces in a message that are not placeholders make String.Format throw, and that
                 // line is then lost.
-                str = String.Format(format, args);
+                string str = String.Format(format, args);
                 // Each line is stamped with local time and always ends with a period, e.g.
                 // "[2020-01-02 03:04:05] [Info] started.".
                 string logStr = String.Format("[{0:yyyy-MM-dd HH:mm:ss}] {1}.", System.DateTime.Now, str);
@@ -99,8 +98,7 @@ namespace NSRunLog
                     GetLogFilePath();
                 }
                 
-                string str = String.Empty;
-                str = String.Format(format, args);
+                string str = String.Format(format, args);
                 string logStr = String.Format("[{0:yyyy-MM-dd HH:mm:ss}] {1}.", System.DateTime.Now, str);
 
                 StreamWriter writer = File.AppendText(LogFilePath);

@@ -53,7 +53,7 @@ namespace PeParser
                 r.BaseStream.Seek(0x3C, SeekOrigin.Begin);
                 int offset = r.ReadInt32();
 
-                r.BaseStream.Seek((long)offset, SeekOrigin.Begin);
+                r.BaseStream.Seek(offset, SeekOrigin.Begin);
                 
                 // IMAGE_FILE_HEADER::Signature
                 header = r.ReadBytes(4);

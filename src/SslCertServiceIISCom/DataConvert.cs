@@ -29,8 +29,7 @@ namespace SslCertServiceIISCom
                 {
                     if (reader.TokenType == JsonToken.String)
                     {
-                        StringBuilder sbHostHeader = new StringBuilder(reader.Value.ToString());
-                        siteList.Add(sbHostHeader.ToString());
+                        siteList.Add(reader.Value.ToString());
                     }
                 }
             }
@@ -41,8 +40,6 @@ namespace SslCertServiceIISCom
         /// </summary>
         public static string SitesAddrToJson(List<string> sitesAddr)
         {
-            string jarrayList = string.Empty;
-
             StringBuilder sb = new StringBuilder();
             using (JsonWriter writer = new JsonTextWriter(new StringWriter(sb)))
             {
@@ -66,8 +63,7 @@ namespace SslCertServiceIISCom
                 writer.WriteEndObject();
             }
 
-            jarrayList = sb.ToString();
-            return jarrayList;
+            return sb.ToString();
         }
 
 
@@ -77,8 +73,6 @@ namespace SslCertServiceIISCom
         /// </summary>
         internal static string SitesInfoToJson(List<SiteInfo> sitesInfo)
         {
-            string jarrayList = string.Empty;
-
             StringBuilder sb = new StringBuilder();
             using (JsonWriter writer = new JsonTextWriter(new StringWriter(sb)))
             {
@@ -112,8 +106,7 @@ namespace SslCertServiceIISCom
                 writer.WriteEndObject();
             }
 
-            jarrayList = sb.ToString();
-            return jarrayList;
+            return sb.ToString();
         }
     }
 }

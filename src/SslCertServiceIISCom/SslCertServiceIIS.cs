@@ -441,7 +441,7 @@ namespace SslCertServiceIISCom
                             siteInfo.siteAddr = binding.Host;
                             siteInfo.siteDir = siteDir;
                             siteInfo.port = (uint)binding.EndPoint.Port;
-                            siteInfo.isHttps = binding.Protocol == "https" ? true : false;
+                            siteInfo.isHttps = binding.Protocol == "https";
                             NSRunLog.RunLog.Trace("ip address is {0}",binding.EndPoint.Address.ToString());
                             siteInfo.siteIP = binding.EndPoint.Address;
                             AllSitesInfo.Add(siteInfo);
@@ -669,7 +669,6 @@ namespace SslCertServiceIISCom
             NSRunLog.RunLog.Trace("{0}.{1}", GetType().Name, System.Reflection.MethodBase.GetCurrentMethod().Name);
             try
             {
-                X509Certificate2 x509 = new X509Certificate2();
                 //pfx格式 两种状态,加载密钥和不加载密钥
                 /*
                  * 通过不加载密钥可将pfx中的根证书、中间证书放入certutil -store Root  ．certutil -store CA
@@ -1030,9 +1029,7 @@ namespace SslCertServiceIISCom
         private string CreateVerifyResLocalPath(string siteDir)
         {
             NSRunLog.RunLog.Trace("{0}.{1}", GetType().Name, System.Reflection.MethodBase.GetCurrentMethod().Name);
-            string localPathFileName = string.Empty;
-
-            localPathFileName = siteDir + "\\auth\\";
+            string localPathFileName = siteDir + "\\auth\\";
             System.IO.Directory.CreateDirectory(localPathFileName);
             Random rand = new Random();
             VerifyResFileName = string.Format("{0}", rand.Next());
@@ -1196,9 +1193,7 @@ namespace SslCertServiceIISCom
                 foreach (string siteAddr in inputSiteAddrs)
                 {
                     string domain = CreateSiteAddrAlias(siteAddr);
-                    bool FindSiteInfoResult = FindSiteInfo(domain, out siteInfo);
-                    bool IsEqual = FindSiteInfoResult && SslCertSrvCpp.IsSiteAddrHaveSameIP(domain, siteAddr);
-                    if (!FindSiteInfoResult || !IsEqual)
+                    if (!FindSiteInfo(domain, out siteInfo) || !SslCertSrvCpp.IsSiteAddrHaveSameIP(domain, siteAddr))
                     {
                         return false;
                     }
@@ -1239,11 +1234,9 @@ namespace SslCertServiceIISCom
         private byte[] IntPtrToByteArray(IntPtr ptr, int len)
         {
             byte[] byteArray = new byte[len];
-            for (int Index = 0; Index < len; Index++)
+            for (int i = 0; i < len; i++)
             {
-                byte NextByte =
-                    Marshal.ReadByte(ptr, Index);
-                byteArray[Index] = NextByte;
+                byteArray[i] = Marshal.ReadByte(ptr, i);
             }
             return byteArray;
         }
