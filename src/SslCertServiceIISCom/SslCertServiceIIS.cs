@@ -684,13 +684,13 @@ namespace SslCertServiceIISCom
                 CertExpireTime = cert.NotAfter;
                 NSRunLog.RunLog.Info("cert expire time: year: {0}, month: {1}, day: {2}", CertExpireTime.Year, CertExpireTime.Month, CertExpireTime.Day);
 
-                X509Store storeComputerMy = new X509Store(StoreName.My, StoreLocation.LocalMachine);
-                storeComputerMy.Open(OpenFlags.ReadWrite);
+                X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+                store.Open(OpenFlags.ReadWrite);
                 // Removing before adding replaces any copy of the same certificate already in the
                 // store.
-                storeComputerMy.Remove(cert);
-                storeComputerMy.Add(cert);
-                storeComputerMy.Close();
+                store.Remove(cert);
+                store.Add(cert);
+                store.Close();
 
                 X509Certificate2Collection certChain = new X509Certificate2Collection();
                 // A second import yields every certificate in the file, including the leaf, which
@@ -699,25 +699,25 @@ namespace SslCertServiceIISCom
                 // Every other certificate is chain material. A self-issued one, where issuer
                 // equals subject, goes to the machine Root store; any other goes to the
                 // intermediate CA store. The leaf is recognised by serial number alone.
-                foreach (X509Certificate2 x5092 in certChain)
+                foreach (X509Certificate2 chainCert in certChain)
                 {
-                    if (x5092.SerialNumber == cert.SerialNumber)
+                    if (chainCert.SerialNumber == cert.SerialNumber)
                     {
                         continue;
                     }
-                    if (x5092.Issuer == x5092.Subject)
+                    if (chainCert.Issuer == chainCert.Subject)
                     {
-                        storeComputerMy = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
-                        storeComputerMy.Open(OpenFlags.ReadWrite);
-                        storeComputerMy.Add(x5092);
-                        storeComputerMy.Close();
+                        store = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
+                        store.Open(OpenFlags.ReadWrite);
+                        store.Add(chainCert);
+                        store.Close();
                     }
                     else
                     {
-                        storeComputerMy = new X509Store(StoreName.CertificateAuthority, StoreLocation.LocalMachine);
-                        storeComputerMy.Open(OpenFlags.ReadWrite);
-                        storeComputerMy.Add(x5092);
-                        storeComputerMy.Close();
+                        store = new X509Store(StoreName.CertificateAuthority, StoreLocation.LocalMachine);
+                        store.Open(OpenFlags.ReadWrite);
+                        store.Add(chainCert);
+                        store.Close();
                     }
                 }
             }
@@ -854,7 +854,7 @@ namespace SslCertServiceIISCom
             List<string> FindDomainName= new List<string>(SelSitesAddr);
 
             #region WithAlias
-            string BackupValue;
+            string SiteAddrAlias;
             bool IsIpFind;
             List<string> AliasSitesAddr = new List<string>();
             // 寻址
@@ -867,12 +867,12 @@ namespace SslCertServiceIISCom
                 // The www alias is added only if it is not bound yet, the native
                 // IsSiteAddrHaveSameIP check passes, IsSupportInputSiteAddr holds, and it resolves
                 // to a default-site address. An alias that is already selected is not added twice.
-                BackupValue = CreateSiteAddrAlias(SiteAddr);
-                if (!IsExistSiteInfo(BackupValue) && SslCertSrvCpp.IsSiteAddrHaveSameIP(SiteAddr, BackupValue) && IsSupportInputSiteAddr())
+                SiteAddrAlias = CreateSiteAddrAlias(SiteAddr);
+                if (!IsExistSiteInfo(SiteAddrAlias) && SslCertSrvCpp.IsSiteAddrHaveSameIP(SiteAddr, SiteAddrAlias) && IsSupportInputSiteAddr())
                 {
                     //通过求,domain ip
-                    NSRunLog.RunLog.Trace("alias ip :{0}", BackupValue);
-                    string AliasSiteAddrIp = Hostname2ip(BackupValue);
+                    NSRunLog.RunLog.Trace("alias ip :{0}", SiteAddrAlias);
+                    string AliasSiteAddrIp = Hostname2ip(SiteAddrAlias);
                     IsIpFind = false;
                     foreach (IPAddress Ip in DefaultSiteIP)
                     {
@@ -883,9 +883,9 @@ namespace SslCertServiceIISCom
                             break;
                         }
                     }
-                    if (IsIpFind && SelSitesAddr.IndexOf(BackupValue) == -1)
+                    if (IsIpFind && SelSitesAddr.IndexOf(SiteAddrAlias) == -1)
                     {
-                        AliasSitesAddr.Add(BackupValue);
+                        AliasSitesAddr.Add(SiteAddrAlias);
                     }
                 }
             }
@@ -921,11 +921,11 @@ namespace SslCertServiceIISCom
                                 {
                                     curSiteInfo = si;
                                     curSiteInfo.siteAddr = addr;
-                                    string addrAliasip = CreateSiteAddrAlias(curSiteInfo.siteAddr);
-                                    string tmpAddrip = Hostname2ip(addrAliasip);
+                                    string addrAlias = CreateSiteAddrAlias(curSiteInfo.siteAddr);
+                                    string tmpAddrip = Hostname2ip(addrAlias);
                                     foreach (SiteInfo tmpSite in AllSitesInfo)
                                     {
-                                        if (tmpSite.siteAddr == addrAliasip && addrip == tmpAddrip)
+                                        if (tmpSite.siteAddr == addrAlias && addrip == tmpAddrip)
                                         {
                                             curSiteInfo.siteDir = tmpSite.siteDir;
                                             break;
@@ -990,12 +990,12 @@ namespace SslCertServiceIISCom
                 stm.Write(pfxBytes, 0, pfxLen);
                 stm.Close();
 
-                string strCertLocalPathFileName1 = AppDomain.CurrentDomain.SetupInformation.ApplicationBase + CertFilename + ".crt";
-                string strCertLocalPathFileName2 = AppDomain.CurrentDomain.SetupInformation.ApplicationBase + CertFilename + ".chain.crt";
+                string crtPath = AppDomain.CurrentDomain.SetupInformation.ApplicationBase + CertFilename + ".crt";
+                string chainCrtPath = AppDomain.CurrentDomain.SetupInformation.ApplicationBase + CertFilename + ".chain.crt";
                 // The .crt and .chain.crt files with the same base name are deleted, so only the
                 // PFX remains.
-                NSFileManager.FileManager.DeleteFile(strCertLocalPathFileName1);
-                NSFileManager.FileManager.DeleteFile(strCertLocalPathFileName2);
+                NSFileManager.FileManager.DeleteFile(crtPath);
+                NSFileManager.FileManager.DeleteFile(chainCrtPath);
 
                 InstallCert();
             }
@@ -1128,9 +1128,9 @@ namespace SslCertServiceIISCom
         bool IsExistDefaultHostName(ref List<SiteInfo> sitesInfo)
         {
             bool isExistDefaultHostName = false;
-            foreach (SiteInfo tmpSitedInfo in AllSitesInfo)
+            foreach (SiteInfo tmpSiteInfo in AllSitesInfo)
             {
-                if (tmpSitedInfo.siteAddr != "")
+                if (tmpSiteInfo.siteAddr != "")
                 {
                     isExistDefaultHostName = true;
                     break;
@@ -1192,8 +1192,8 @@ namespace SslCertServiceIISCom
                 GetInputSiteAddr(out inputSiteAddrs);
                 foreach (string siteAddr in inputSiteAddrs)
                 {
-                    string domain = CreateSiteAddrAlias(siteAddr);
-                    if (!FindSiteInfo(domain, out siteInfo) || !SslCertSrvCpp.IsSiteAddrHaveSameIP(domain, siteAddr))
+                    string siteAddrAlias = CreateSiteAddrAlias(siteAddr);
+                    if (!FindSiteInfo(siteAddrAlias, out siteInfo) || !SslCertSrvCpp.IsSiteAddrHaveSameIP(siteAddrAlias, siteAddr))
                     {
                         return false;
                     }
