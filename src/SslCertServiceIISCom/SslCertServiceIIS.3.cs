@@ -105,11 +105,10 @@ namespace SslCertServiceIISCom
                 // decoded with the system ANSI code page and must equal StateCode.Succeed, or the
                 // call fails with that text.
                 IntPtr errMsg = new IntPtr();
-                byte[] exsitingErrMsg = new byte[1];
                 int errMsgLen = 0;
                 SslCertSrvCpp.Initialize(CppOid, serverAddr, siteHttpPort, siteHttpsPort, ref errMsg, ref errMsgLen);
-                exsitingErrMsg = IntPtrToByteArray(errMsg, errMsgLen);
-                string err = System.Text.Encoding.Default.GetString(exsitingErrMsg);
+                byte[] errMsgBytes = IntPtrToByteArray(errMsg, errMsgLen);
+                string err = System.Text.Encoding.Default.GetString(errMsgBytes);
                 if (err != StateCode.Succeed)
                 {
                     throw new Exception(err);
@@ -226,9 +225,7 @@ namespace SslCertServiceIISCom
         {
             RunLog.Trace("{0}.{1}", this.GetType().Name, System.Reflection.MethodInfo.GetCurrentMethod().Name);
 
-            string bakXmlPath;
-
-            bakXmlPath = PathTool.GetCurProcessDir() + @"Config\Backup\Backup.xml";
+            string bakXmlPath = PathTool.GetCurProcessDir() + @"Config\Backup\Backup.xml";
 
             XmlDocument bakDoc = new XmlDocument();
             // The backup file must already exist and contain a /config root, or Load or RemoveAll
@@ -328,9 +325,7 @@ namespace SslCertServiceIISCom
 
                 RunLog.Trace("Remove all https sites success!");
 
-                string bakXmlPath;
-
-                bakXmlPath = PathTool.GetCurProcessDir() + @"Config\Backup\Backup.xml";
+                string bakXmlPath = PathTool.GetCurProcessDir() + @"Config\Backup\Backup.xml";
 
 
                 XmlDocument bakDoc = new XmlDocument();
@@ -491,7 +486,7 @@ namespace SslCertServiceIISCom
                                     info.siteAddr = siteBind.Host;
                                     info.siteDir = siteDir;
                                     info.port = (uint)(siteBind.EndPoint.Port);
-                                    info.isHttps = (siteBind.Protocol == "https" ? (0 == 0) : (0 != 0));
+                                    info.isHttps = siteBind.Protocol == "https";
                                     RunLog.Trace("ip address is {0}", siteBind.EndPoint.Address.ToString());
                                     info.siteIP = siteBind.EndPoint.Address;
                                     AllSitesInfo.Add(info);
@@ -627,9 +622,9 @@ namespace SslCertServiceIISCom
 
         private Site GetMatchSite(string siteAddr)
         {
-            Site bestMatchSite = (Site)(null);
+            Site bestMatchSite = null;
             string inputAddrIp = this.Hostname2ip(siteAddr);
-            bool isSameDomainExsit = false; // 映像相同域名或相近域名
+            bool isSameDomainExist = false; // 映像相同域名或相近域名
             foreach (Site site in this.IISMgr.Sites)
             {
                 if (site.State != ObjectState.Started || site.Bindings.Count == 0)
@@ -651,7 +646,7 @@ namespace SslCertServiceIISCom
 
                     if (siteBind.Host == siteAddr || this.CreateSiteAddrAlias(siteAddr) == siteBind.Host)
                     {
-                        isSameDomainExsit = true;
+                        isSameDomainExist = true;
                         bestMatchSite = site;
                         break;
                     }
@@ -665,7 +660,7 @@ namespace SslCertServiceIISCom
                     }
                 }
 
-                if (isSameDomainExsit)
+                if (isSameDomainExist)
                 {
                     break;
                 }
@@ -872,8 +867,7 @@ namespace SslCertServiceIISCom
             try
             {
                 IPAddress address;
-                bool ret = IPAddress.TryParse(hostname, out address);
-                if (ret == true)
+                if (IPAddress.TryParse(hostname, out address))
                 {
                     return address.ToString();
                 }
@@ -988,17 +982,14 @@ namespace SslCertServiceIISCom
 
             foreach (string siteAddr in SelSitesAddr)
             {
-                SiteInfo outSiteInfo;
-                outSiteInfo = new SiteInfo();
+                SiteInfo outSiteInfo = new SiteInfo();
 
                 if (!this.IsExistSiteInfo(siteAddr))
                 {
-                    bool isExsitDefaultSite;
-                    isExsitDefaultSite = false;
-                    string siteAddrIp;
-                    siteAddrIp = Hostname2ip(siteAddr);
+                    bool isExistDefaultSite = false;
+                    string siteAddrIp = Hostname2ip(siteAddr);
 
-                    if (false == isExsitDefaultSite)
+                    if (false == isExistDefaultSite)
                     {
                         foreach (SiteInfo info in DefaultSiteInfo)
                         {
@@ -1047,10 +1038,8 @@ namespace SslCertServiceIISCom
             try
             {
                 IntPtr cert = new IntPtr();
-                byte[] certArray = new byte[1];
                 int certLen = 0;
                 IntPtr errMsg = new IntPtr();
-                byte[] exsitingErrMsg = new byte[1];
                 int errMsgLen = 0;
 
                 string siteInfo = DataConvert.SitesInfoToJson(this.SelSitesInfo);
@@ -1064,8 +1053,8 @@ namespace SslCertServiceIISCom
                 SslCertSrvCpp.PrepareCertInfo(this.CppOid, SslCertPswd, CertFilename, CertType);
                 SslCertSrvCpp.GetCertificate(this.CppOid, ref cert, ref certLen, ref errMsg, ref errMsgLen);
 
-                exsitingErrMsg = IntPtrToByteArray(errMsg, errMsgLen);
-                string err = System.Text.Encoding.Default.GetString(exsitingErrMsg);
+                byte[] errMsgBytes = IntPtrToByteArray(errMsg, errMsgLen);
+                string err = System.Text.Encoding.Default.GetString(errMsgBytes);
                 if (err != StateCode.Succeed)
                 {
                     throw new Exception(err);
@@ -1074,7 +1063,7 @@ namespace SslCertServiceIISCom
                 // Exactly certLen bytes are copied from native memory and written as the PFX file
                 // in the application base directory. Any leftover .crt and .chain.crt files with
                 // the same name are deleted there.
-                certArray = IntPtrToByteArray(cert, certLen);                
+                byte[] certArray = IntPtrToByteArray(cert, certLen);                
 
                           
 
@@ -1116,9 +1105,7 @@ namespace SslCertServiceIISCom
         private string CreateVerifyResLocalPath(string siteDir)
         {
             RunLog.Trace("{0}.{1}", this.GetType().Name, System.Reflection.MethodInfo.GetCurrentMethod().Name);
-            string verifyResLocalPath = string.Empty;
-
-            verifyResLocalPath = siteDir + @"\auth\";
+            string verifyResLocalPath = siteDir + @"\auth\";
 
             // CreateDirectory does nothing if the auth folder already exists. The file name is a
             // random non-negative integer with a .txt extension.
@@ -1170,7 +1157,7 @@ namespace SslCertServiceIISCom
                 }
                 else
                 {
-                    verifyResUrl = "http://" + siteAddr + '/' + "auth/" + VerifyResFileName;
+                    verifyResUrl = "http://" + siteAddr + "/auth/" + VerifyResFileName;
                 }
             }
             catch (Exception ex)
@@ -1193,7 +1180,7 @@ namespace SslCertServiceIISCom
                     isHaveFind = true;
                     siteInfo.siteAddr = info.siteAddr;
                     siteInfo.siteDir = info.siteDir;
-                    break;;
+                    break;
                 }
             }
             return isHaveFind;
@@ -1216,17 +1203,17 @@ namespace SslCertServiceIISCom
 
         private bool IsExistDefaultHostName(ref List<SiteInfo> sitesInfo)
         {
-            bool isMulti = false;
+            bool isExistDefaultHostName = false;
 
             foreach (SiteInfo info in AllSitesInfo)
             {
                 if (info.siteAddr != "")
                 {
-                    isMulti = true;
+                    isExistDefaultHostName = true;
                     break;
                 }
             }
-            return isMulti;
+            return isExistDefaultHostName;
         }
 
 
@@ -1325,8 +1312,7 @@ namespace SslCertServiceIISCom
             byte[] buffer = new byte[len];
             for (int i = 0; i < len; i++)
             {
-                byte each = Marshal.ReadByte(ptr, i);
-                buffer[i] = each;
+                buffer[i] = Marshal.ReadByte(ptr, i);
             }
 
             return buffer;
